@@ -49,7 +49,7 @@ namespace ZalvoVia
 
             status = new Label();
             status.SetBounds(25, 124, 450, 42);
-            status.Text = "Unduhan " + ((double)Release.Size / 1000000D).ToString("0.0") + " MB · Internet diperlukan";
+            status.Text = "Unduhan " + (Release.Size / 1000000D).ToString("0.0") + " MB · Internet diperlukan";
 
             progress = new ProgressBar();
             progress.SetBounds(25, 170, 450, 9);
